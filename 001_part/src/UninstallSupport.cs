@@ -39,7 +39,7 @@ static class UninstallSupport {
   /// </summary>
   static List<Process> Running(string application) {
     var result = new List<Process>();
-    foreach (var process in Process.GetProcesses()) {
+    foreach (var process in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(application))) {
       try {
         if (!process.HasExited && string.Equals(process.MainModule?.FileName, application, StringComparison.OrdinalIgnoreCase)) { result.Add(process); continue; }
       } catch (Exception) { }
