@@ -9,13 +9,13 @@ public sealed class Wine : IDisposable {
   public readonly string Prefix = Path.Combine(Path.GetTempPath(), "upgrade-" + Guid.NewGuid().ToString("N"), "wine");
   public string C => Path.Combine(Prefix, "drive_c");
   public string Installed => Path.Combine(C, "Program Files", "Dictation Speech Trial");
-  public string Backups => Path.Combine(C, "Program Files", "Dalrimex Update Backups");
 
   public static string Root { get { var dir = AppContext.BaseDirectory; while (!File.Exists(Path.Combine(dir, "README.md"))) dir = Path.GetDirectoryName(dir)!; return dir; } }
 
   public Wine() {
-    Run(60, "reg", "add", @"HKLM\Software\Microsoft\Windows\CurrentVersion\Uninstall\DictationSpeechTsfTrial", "/v", "InstallLocation", "/d", @"C:\Program Files\Dictation Speech Trial", "/f");
-    Run(60, "reg", "add", @"HKLM\Software\Microsoft\Windows\CurrentVersion\Uninstall\DictationSpeechTsfTrial", "/v", "UninstallString", "/d", "\"C:\\Program Files\\Dictation Speech Trial\\Uninstall.exe\"", "/f");
+    const string key = @"HKLM\Software\Microsoft\Windows\CurrentVersion\Uninstall\DictationSpeechTsfTrial";
+    Run(60, "reg", "add", key, "/v", "InstallLocation", "/d", @"C:\Program Files\Dictation Speech Trial", "/f");
+    Run(60, "reg", "add", key, "/v", "UninstallString", "/d", "\"C:\\Program Files\\Dictation Speech Trial\\Uninstall.exe\"", "/f");
   }
 
   /// <summary>A fresh install and staging folder; returns the staging folder's Windows name.</summary>
@@ -24,8 +24,9 @@ public sealed class Wine : IDisposable {
     foreach (var file in installed) Write(Path.Combine(Installed, file.Key), file.Value);
     var staging = Path.Combine(C, name);
     Directory.CreateDirectory(staging);
-    foreach (var file in Directory.GetFiles(Path.Combine(Root, "out", "win-x64"), "*", SearchOption.AllDirectories))
-      File.Copy(file, Path.Combine(staging, Path.GetRelativePath(Path.Combine(Root, "out", "win-x64"), file)), true);
+    var programs = Path.Combine(Root, "out", "win-x64");
+    foreach (var file in Directory.GetFiles(programs, "*", SearchOption.AllDirectories))
+      File.Copy(file, Path.Combine(staging, Path.GetRelativePath(programs, file)), true);
     foreach (var file in candidate) Write(Path.Combine(staging, "candidate", file.Key), file.Value);
     manifest ??= string.Concat(candidate.Where(f => f.Key != "Uninstall.exe").Select(f => Sha(f.Value) + "\t" + f.Value.Length + "\t" + f.Key + "\n"));
     File.WriteAllText(Path.Combine(staging, "upgrade-files.tsv"), manifest);
