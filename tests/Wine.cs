@@ -35,22 +35,29 @@ public sealed class Wine : IDisposable {
   }
 
   public static string Sha(string text) => Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(text)));
-  public static void Write(string path, string text) { Directory.CreateDirectory(Path.GetDirectoryName(path)!); File.WriteAllText(path, text); }
-  public string Read(string relative) => File.ReadAllText(Path.Combine(Installed, relative));
+  public static void Write(string path, string text) { path = path.Replace('\\', '/'); Directory.CreateDirectory(Path.GetDirectoryName(path)!); File.WriteAllText(path, text); }
+  public string Read(string relative) => File.ReadAllText(Path.Combine(Installed, relative.Replace('\\', '/')));
+  public string Backups => Path.Combine(C, "Program Files", "Dalrimex Update Backups");
   public string Result(string staging) => File.ReadAllText(Path.Combine(C, staging.Substring(3), "upgrade-result.txt")).TrimStart('\uFEFF');
 
   /// <summary>Runs wine with the arguments; returns its exit code, or -1 when the time ran out.</summary>
   public int Run(int seconds, params string[] args) {
+    using var process = Start(args);
+    if (process.WaitForExit(seconds * 1000)) return process.ExitCode;
+    process.Kill(true); return -1;
+  }
+
+  /// <summary>Starts wine with the arguments in this prefix and returns at once.</summary>
+  public Process Start(params string[] args) {
     var info = new ProcessStartInfo("wine") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
     foreach (var arg in args) info.ArgumentList.Add(arg);
     info.Environment["WINEPREFIX"] = Prefix; info.Environment["WINEDEBUG"] = "-all";
     Directory.CreateDirectory(Prefix);
-    using var process = Process.Start(info)!;
+    var process = Process.Start(info)!;
     process.StandardInput.Close();
     process.OutputDataReceived += (_, _) => { }; process.ErrorDataReceived += (_, _) => { };
     process.BeginOutputReadLine(); process.BeginErrorReadLine();
-    if (process.WaitForExit(seconds * 1000)) return process.ExitCode;
-    process.Kill(true); return -1;
+    return process;
   }
 
   public void Dispose() {
