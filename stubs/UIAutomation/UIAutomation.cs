@@ -15,7 +15,7 @@ using System.Linq;
 using System.Windows.Automation.Text;
 
 namespace System.Windows.Automation {
-  public class ElementNotAvailableException : InvalidOperationException { }
+  public class ElementNotAvailableException : SystemException { }
 
   public sealed class AutomationPattern { }
 
