@@ -54,10 +54,12 @@ namespace System.Windows.Automation {
 
     public static AutomationElement FocusedElement { get { var description = Describe(); return description == null ? null : new AutomationElement(description, true); } }
 
-    /// <summary>The foreground window's handle is the one the user32 stand-in hands out.</summary>
+    /// <summary>The foreground window's handle, the one the user32 stand-in hands out.</summary>
+    internal static readonly IntPtr ForegroundWindow = (IntPtr)0x10010;
+
     public static AutomationElement FromHandle(IntPtr window) {
       var description = Describe();
-      if (description == null || window != (IntPtr)0x10010) throw new ElementNotAvailableException();
+      if (description == null || window != ForegroundWindow) throw new ElementNotAvailableException();
       return new AutomationElement(description, false);
     }
 
@@ -120,7 +122,7 @@ namespace System.Windows.Automation {
     public static readonly TreeWalker RawViewWalker = new TreeWalker();
     /// <summary>The field's parent is the foreground window; the window is the root.</summary>
     public AutomationElement GetParent(AutomationElement element) =>
-      element.GetRuntimeId().Length == 3 ? AutomationElement.FromHandle((IntPtr)0x10010) : null;
+      element.GetRuntimeId().Length == 3 ? AutomationElement.FromHandle(AutomationElement.ForegroundWindow) : null;
   }
 
   public static class Automation {

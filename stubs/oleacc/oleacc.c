@@ -58,11 +58,14 @@ static void Load(void) {
   if (field.caret < 0) field.anchor = field.caret = field.length;
 }
 
-void *GetForegroundWindow(void) { Load(); return field.loaded ? (void *)(intptr_t)0x10010 : NULL; }
+/* The one window handle handed out; the UI Automation stand-in knows it too. */
+#define FOREGROUND_WINDOW ((void *)(intptr_t)0x10010)
+
+void *GetForegroundWindow(void) { Load(); return field.loaded ? FOREGROUND_WINDOW : NULL; }
 
 uint32_t GetWindowThreadProcessId(void *window, uint32_t *process) {
   Load();
-  if (!field.loaded || window != (void *)(intptr_t)0x10010) { *process = 0; return 0; }
+  if (!field.loaded || window != FOREGROUND_WINDOW) { *process = 0; return 0; }
   *process = field.foreground; return 1;
 }
 
@@ -150,7 +153,7 @@ int32_t AccessibleObjectFromWindow(void *window, uint32_t id, const GUID *reques
   Accessible *root;
   HRESULT result;
   Load();
-  if (!field.loaded || window != (void *)(intptr_t)0x10010 || id != 0xFFFFFFFCu) { *out = NULL; return E_INVALIDARG; }
+  if (!field.loaded || window != FOREGROUND_WINDOW || id != 0xFFFFFFFCu) { *out = NULL; return E_INVALIDARG; }
   root = NewAccessible(0);
   result = QueryInterface(root, requested, out);
   Release(root);
