@@ -21,7 +21,7 @@ using System.Windows.Automation.Text;
 using Accessibility;
 
 /// <summary>
-/// Holds only constants; every result comes from live automation reads, so focus or the foreground
+/// Holds no state; every result comes from live automation reads, so focus or the foreground
 /// window is read again just before output that depends on it.
 /// </summary>
 internal static class CaretContext {
@@ -262,16 +262,16 @@ internal static class CaretContext {
         // Read-only, empty or over-4096 values are refused so the fingerprinted text stays within
         // the prefix cap.
         if (info.IsReadOnly || String.IsNullOrEmpty(value) || value.Length > MaxPrefixLength) return null;
-        var before = caret.Clone();
+        var gap = caret.Clone();
         // Moving the clone's start to the document end leaves only the span between the document
         // end and the projected caret end, which must hold no text.
-        before.MoveEndpointByRange(start, document, end);
+        gap.MoveEndpointByRange(start, document, end);
         var through = caret.Clone();
         // Spans from the document start to the caret end, i.e. everything the caret claims lies
         // before it.
         through.MoveEndpointByRange(start, document, start);
         if (!MatchesEditorEnd(value, document.GetText(MaxPrefixLength + 1), through.GetText(MaxPrefixLength + 1),
-                              before.GetText(1))) return null;
+                              gap.GetText(1))) return null;
         // Focus is read again after the reads so a focus change during them yields null.
         AutomationElement focused = AutomationElement.FocusedElement;
         return focused != null && Automation.Compare(focused, field) ? value : null;
@@ -317,7 +317,7 @@ internal static class CaretContext {
             char c = preceding[i];
             // A line or paragraph separator ends the scan, so a period on an earlier line does not
             // set the second flag; "Hi\n" gives "0|0".
-            if (c == '\r' || c == '\n' || c == (char)0x2028 || c == (char)0x2029) break;
+            if (c == '\r' || c == '\n' || c == '\u2028' || c == '\u2029') break;
             if (!IsGap(c)) { sentence = c != '.'; break; }
         }
         return (space ? "1" : "0") + "|" + (sentence ? "1" : "0");
@@ -332,12 +332,12 @@ internal static class CaretContext {
             var end = TextPatternRangeEndpoint.End;
             // Zero means the caret sits at the document start, which yields an empty prefix
             // without a read.
-            int endPosition = caret.CompareEndpoints(start, document, start);
-            if (endPosition < 0 || caret.CompareEndpoints(start, document, end) > 0) return null;
+            int comparison = caret.CompareEndpoints(start, document, start);
+            if (comparison < 0 || caret.CompareEndpoints(start, document, end) > 0) return null;
             // Pulls the range end back to the caret start so the range covers the document start
             // up to the caret.
             document.MoveEndpointByRange(end, caret, start);
-            string prefix = endPosition == 0 ? "" : document.GetText(maxLength + 1);
+            string prefix = comparison == 0 ? "" : document.GetText(maxLength + 1);
             // Results longer than maxLength are rejected rather than cut, so a returned prefix is
             // always complete and ends with the nearby text.
             return prefix.Length <= maxLength && NormalizeSpaces(prefix).EndsWith(NormalizeSpaces(nearby), StringComparison.Ordinal)
@@ -503,8 +503,8 @@ internal static class CaretContext {
     static bool IsGap(char character) {
         // Besides whitespace this counts NUL and three further code points as gaps, so FormatFlags
         // skips them like spaces.
-        return Char.IsWhiteSpace(character) || character == 0 || character == (char)0x200B ||
-               character == (char)0xFEFF || character == (char)0xFFFC;
+        return Char.IsWhiteSpace(character) || character == 0 || character == '\u200B' ||
+               character == '\uFEFF' || character == '\uFFFC';
     }
 
     // Prefixes are persisted as lengths plus a fingerprint, never raw plaintext suffixes.
@@ -545,16 +545,16 @@ internal static class CaretContext {
         Guid accessibleId = typeof(IAccessible).GUID;
         IAccessible root;
         if (AccessibleObjectFromWindow(window, ObjIdClient, ref accessibleId, out root) != 0) return null;
-        IAccessible @field = AccessibleFocus(root);
-        if (@field == null) return null;
+        IAccessible field = AccessibleFocus(root);
+        if (field == null) return null;
         // Child id 0 asks for the object's own state; a non-integer state is rejected on the next
         // line.
-        object state = @field.get_accState((object)0);
+        object state = field.get_accState(0);
         // Re-check protection on the accessible object itself.
         if (!(state is int) || ((int)state & ProtectedState) != 0) return null;
         // Use the accessible focus object to query service; root may expose the service while
         // the focused child owns the live caret.
-        var provider = @field as IAccessibleServiceProvider;
+        var provider = field as IAccessibleServiceProvider;
         // Read from the Guid attribute on IAccessibleText declared below.
         var textInterface = typeof(IAccessibleText).GUID;
         IAccessibleText text;
@@ -597,7 +597,7 @@ internal static class CaretContext {
                 // Some text descendants report accFocus == null.
                 // Never treat every null as success: require the still-queried element to be
                 // actually focused before its text is returned.
-                object ownState = element.get_accState((object)0);
+                object ownState = element.get_accState(0);
                 return ownState is int && ((int)ownState & FocusedState) != 0 ? element : null;
             }
             // Steps one level down; ten levels without a result give null.
