@@ -12,7 +12,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Runtime.Serialization;
 using System.Security.Cryptography;
 using System.Text;
@@ -28,7 +27,7 @@ static class UpgradeSupport {
 
   [STAThread]
   static int Main() {
-    var script = AppDomain.CurrentDomain.BaseDirectory;
+    var staging = AppDomain.CurrentDomain.BaseDirectory;
     try {
       // OpenExisting does not create the mutex; if none with this name exists it throws, and the
       // run ends with code 12 and that exception's type name.
@@ -38,15 +37,15 @@ static class UpgradeSupport {
         VerifyInstallation(installed);
         var application = Path.Combine(installed, "GigaAM-Dictation.exe");
         // Code 10 is returned before any file has been changed.
-        if (!UninstallSupport.StopForUpdate(application)) return Result(script, 10, "application_busy");
-        Apply(installed, Path.Combine(script, "candidate"), Path.Combine(script, "upgrade-files.tsv"), Path.Combine(programFiles, "Dalrimex Update Backups"), null, Path.Combine(script, "obsolete-native.tsv"));
+        if (!UninstallSupport.StopForUpdate(application)) return Result(staging, 10, "application_busy");
+        Apply(installed, Path.Combine(staging, "candidate"), Path.Combine(staging, "upgrade-files.tsv"), Path.Combine(programFiles, "Dalrimex Update Backups"), null, Path.Combine(staging, "obsolete-native.tsv"));
         // Reaching here means every change was applied and verified. An AggregateException from
         // Apply means rollback itself failed and maps to 13; other exceptions map to 12 with their
         // type name, e.g. "12\tIOException".
-        return Result(script, 0, "updated");
+        return Result(staging, 0, "updated");
       }
-    } catch (AggregateException) { return Result(script, 13, "rollback_incomplete"); }
-    catch (Exception error) { return Result(script, 12, error.GetType().Name); }
+    } catch (AggregateException) { return Result(staging, 13, "rollback_incomplete"); }
+    catch (Exception error) { return Result(staging, 12, error.GetType().Name); }
   }
 
   /// <summary>
@@ -242,12 +241,12 @@ static class UpgradeSupport {
     // The backup root must lie outside the installation and share its drive root. Each run gets
     // "To Delete\<guid>" under it, holding "previous" backups, "new" staged copies and, on
     // rollback, "failed" files.
-    var parent = Path.GetFullPath(backupRoot).TrimEnd('\\'); var full = Path.GetFullPath(installed).TrimEnd('\\');
-    if (parent.StartsWith(full + "\\", StringComparison.OrdinalIgnoreCase) || string.Equals(parent, full, StringComparison.OrdinalIgnoreCase) ||
-      !string.Equals(Path.GetPathRoot(parent), Path.GetPathRoot(full), StringComparison.OrdinalIgnoreCase)) throw new IOException("Unsafe backup location");
-    Child(Path.GetDirectoryName(parent), Path.GetFileName(parent)); EnsureDirectory(parent);
-    var label = Guid.NewGuid().ToString("N"); var transaction = Path.Combine(parent, "To Delete", label);
-    var manifests = Path.Combine(parent, "Manifests");
+    var backups = Path.GetFullPath(backupRoot).TrimEnd('\\'); var full = Path.GetFullPath(installed).TrimEnd('\\');
+    if (backups.StartsWith(full + "\\", StringComparison.OrdinalIgnoreCase) || string.Equals(backups, full, StringComparison.OrdinalIgnoreCase) ||
+      !string.Equals(Path.GetPathRoot(backups), Path.GetPathRoot(full), StringComparison.OrdinalIgnoreCase)) throw new IOException("Unsafe backup location");
+    Child(Path.GetDirectoryName(backups), Path.GetFileName(backups)); EnsureDirectory(backups);
+    var label = Guid.NewGuid().ToString("N"); var transaction = Path.Combine(backups, "To Delete", label);
+    var manifests = Path.Combine(backups, "Manifests");
     EnsureDirectory(transaction); EnsureDirectory(manifests);
     foreach (var file in changes) {
       file.Destination = Child(Path.Combine(transaction, "previous"), file.Relative); EnsureDirectory(Path.GetDirectoryName(file.Destination));
